@@ -7,5 +7,8 @@ namespace Symbol {
         Fail=2,
         NotSupported=3,
         NotNow=4,
+        Success=Ok,
+        Failure=Fail,
+        Rejected=NotSupported,
     }
 }

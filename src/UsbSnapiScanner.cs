@@ -31,7 +31,7 @@ namespace Symbol
 		protected UsbSnapiScanner()
 		{
 			this.hidPath = null;
-			this.hidHandle = Module1.cl;
+			this.hidHandle = Native.INVALID_HANDLE_VALUE;
 			this.writeEvent = null;
 			this.writeBuffer = null;
 		}
@@ -39,7 +39,7 @@ namespace Symbol
 		public UsbSnapiScanner(string DevicePath)
 		{
 			this.hidPath = DevicePath;
-			this.hidHandle = Module1.cl;
+			this.hidHandle = Native.INVALID_HANDLE_VALUE;
 			this.writeEvent = null;
 			this.writeBuffer = null;
 			// If reading the base information throws, the partly built object is disposed before
@@ -77,7 +77,7 @@ namespace Symbol
 			[return: MarshalAs(UnmanagedType.U1)]
 			get
 			{
-				return this.hidHandle != Module1.cl;
+				return this.hidHandle != Native.INVALID_HANDLE_VALUE;
 			}
 		}
 
@@ -109,14 +109,11 @@ namespace Symbol
 					IntPtr eventHandle;
 					// Flag 0x40000000 requests overlapped I/O, which the background read thread
 					// and the event-backed write OVERLAPPED rely on.
-					this.hidHandle = Module1.CreateFile(this.hidPath, AccessRights.ReadWrite, ShareMode.ReadWrite, IntPtr.Zero, Disposition.OpenExisting, 0x40000000, (IntPtr)0);
-					if (this.hidHandle == Module1.cl)
+					this.hidHandle = Native.CreateFile(this.hidPath, AccessRights.ReadWrite, ShareMode.ReadWrite, IntPtr.Zero, Disposition.OpenExisting, 0x40000000, (IntPtr)0);
+					if (this.hidHandle == Native.INVALID_HANDLE_VALUE)
 					{
 						throw new SnapiScannerIoException("CreateFile on " + this.hidPath + " failed", (uint)(Marshal.GetLastWin32Error()));
 					}
-					this.readThread = new Thread(this.ReadThread);
-					this.readThread.Name = "SNAPICtl";
-					this.readThread.Start();
 					// The write buffer, event and OVERLAPPED are set up under the object lock, the
 					// same lock Close takes, so a concurrent Close cannot interleave with this
 					// setup.
@@ -140,6 +137,10 @@ namespace Symbol
 				{
 						Monitor.Exit(this);
 				}
+					// Started once the write buffer exists, since the thread answers reports with it.
+					this.readThread = new Thread(this.ReadThread);
+					this.readThread.Name = "SNAPICtl";
+					this.readThread.Start();
 				}
 				else
 				{
@@ -150,7 +151,8 @@ namespace Symbol
 
 		public override void Close()
 		{
-			if (this.IsOpen)
+			// The handle itself is tested: a subclass's IsOpen may look at another channel.
+			if (this.hidHandle != Native.INVALID_HANDLE_VALUE)
 			{
 				Monitor.Enter(this);
 				try
@@ -159,10 +161,10 @@ namespace Symbol
 					// never reads from a closed or reused handle.
 					this.readThread.Abort();
 					this.readThread.Join();
-					Module1.CloseHandle(this.hidHandle);
-					// Resetting to Module1.cl makes IsOpen false, so a second Close does nothing
+					Native.CloseHandle(this.hidHandle);
+					// Resetting to Native.INVALID_HANDLE_VALUE makes IsOpen false, so a second Close does nothing
 					// and Open can run again.
-					this.hidHandle = Module1.cl;
+					this.hidHandle = Native.INVALID_HANDLE_VALUE;
 				}
 				finally
 				{
@@ -176,22 +178,22 @@ namespace Symbol
 			string text = "";
 			// Opened with no access rights, so the serial can be read even while another handle
 			// holds the device for reading and writing.
-			IntPtr ptr = Module1.CreateFile(hidPath, AccessRights.None, ShareMode.None, IntPtr.Zero, Disposition.OpenExisting, 0, (IntPtr)0);
-			if (ptr != Module1.cl)
+			IntPtr ptr = Native.CreateFile(hidPath, AccessRights.None, ShareMode.None, IntPtr.Zero, Disposition.OpenExisting, 0, (IntPtr)0);
+			if (ptr != Native.INVALID_HANDLE_VALUE)
 			{
 				StringBuilder builder = new StringBuilder(0x80);
 				// The size is passed in bytes: 0x80 wide characters is 256 bytes. On any failure
 				// an empty string is returned.
-				Module1.HidD_GetSerialNumberString(ptr, builder, (uint)(builder.Capacity << 1));
+				Native.HidD_GetSerialNumberString(ptr, builder, (uint)(builder.Capacity << 1));
 				text = builder.ToString();
-				Module1.CloseHandle(ptr);
+				Native.CloseHandle(ptr);
 			}
 			return text;
 		}
 
 		public static Symbol.PnP.Device.Enumerator GetDeviceEnumerator()
 		{
-			return new c.SnapiEnumerator();
+			return new Symbol.Snapi.SnapiEnumerator();
 		}
 
 		/// <summary>

@@ -18,6 +18,20 @@ namespace Symbol.WinApi {
         public ushort VersionNumber;
     }
 
+    [StructLayout(LayoutKind.Sequential)]
+    public struct HidCaps {
+        public ushort Usage;
+        public ushort UsagePage;
+        public ushort InputReportByteLength;
+        public ushort OutputReportByteLength;
+        public ushort FeatureReportByteLength;
+        /// <summary>
+        /// The 17 reserved words and the 10 link collection and capability counts, unused here.
+        /// </summary>
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 27)]
+        public ushort[] Reserved;
+    }
+
     //----------------------------------------------------------------------
     //
     // SetupDi structures.
