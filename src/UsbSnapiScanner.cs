@@ -114,6 +114,9 @@ namespace Symbol
 					{
 						throw new SnapiScannerIoException("CreateFile on " + this.hidPath + " failed", (uint)(Marshal.GetLastWin32Error()));
 					}
+					this.readThread = new Thread(this.ReadThread);
+					this.readThread.Name = "SNAPICtl";
+					this.readThread.Start();
 					// The write buffer, event and OVERLAPPED are set up under the object lock, the
 					// same lock Close takes, so a concurrent Close cannot interleave with this
 					// setup.
@@ -137,10 +140,6 @@ namespace Symbol
 				{
 						Monitor.Exit(this);
 				}
-					// Started once the write buffer exists, since the thread answers reports with it.
-					this.readThread = new Thread(this.ReadThread);
-					this.readThread.Name = "SNAPICtl";
-					this.readThread.Start();
 				}
 				else
 				{

@@ -3,10 +3,12 @@
    the devices: $STUB_DEVICES/NAME is the device \\?\NAME (see README). Built into libwinapi.so. */
 #include <dirent.h>
 #include <errno.h>
+#include <signal.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/select.h>
 #include <sys/stat.h>
 #include <unistd.h>
 
@@ -61,11 +63,15 @@ BOOL CloseHandle(void *h) {
     return 1;
 }
 
-/* Returns the next bytes of `in`, waiting as tail -f does; an interrupted wait fails with 995. */
+/* Returns the next bytes of `in`, waiting as tail -f does; an interrupted wait fails with 995.
+   Signals are let in only while it sleeps, so one that comes while it reads is not lost. */
 BOOL ReadFile(void *h, void *buf, DWORD size, DWORD *count, OVERLAPPED *ov) {
     FILEH *f = h;
     char p[4200];
-    if (h == INVALID_HANDLE_VALUE || !h) return fail(6);
+    sigset_t all, old;
+    sigfillset(&all);
+    pthread_sigmask(SIG_BLOCK, &all, &old);
+    if (h == INVALID_HANDLE_VALUE || !h) { pthread_sigmask(SIG_SETMASK, &old, NULL); return fail(6); }
     file_in(f, "in", p);
     for (;;) {
         size_t got = 0;
@@ -75,8 +81,17 @@ BOOL ReadFile(void *h, void *buf, DWORD size, DWORD *count, OVERLAPPED *ov) {
             got = fread(buf, 1, size, fp);
             fclose(fp);
         }
-        if (got > 0) { f->offset += (long)got; complete((DWORD)got, count, ov); return 1; }
-        if (usleep(10000) != 0) return fail(995);
+        if (got > 0) {
+            f->offset += (long)got;
+            complete((DWORD)got, count, ov);
+            pthread_sigmask(SIG_SETMASK, &old, NULL);
+            return 1;
+        }
+        struct timespec wait = { 0, 10000000 };
+        if (pselect(0, NULL, NULL, NULL, &wait, &old) != 0) {
+            pthread_sigmask(SIG_SETMASK, &old, NULL);
+            return fail(995);
+        }
     }
 }
 
