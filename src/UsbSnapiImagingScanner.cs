@@ -303,8 +303,12 @@ namespace Symbol
         /// True if the operation was able to be initiated, false if otherwise.
         /// </returns>
         public bool UploadElf(string Filename) {
-            // File.OpenRead throws if the file cannot be opened, before any mode check.
-            return UploadElf(File.OpenRead(Filename));
+            // File.OpenRead throws if the file cannot be opened, before any mode check. A refused
+            // upload closes the file again.
+            Stream ios = File.OpenRead(Filename);
+            if (UploadElf(ios)) return true;
+            ios.Close();
+            return false;
         }
         
         /// <summary>

@@ -161,6 +161,9 @@ namespace Symbol
 					this.readThread.Abort();
 					this.readThread.Join();
 					Native.CloseHandle(this.hidHandle);
+					// Open creates the write event again.
+					this.writeEvent.Close();
+					this.writeEvent = null;
 					// Resetting to Native.INVALID_HANDLE_VALUE makes IsOpen false, so a second Close does nothing
 					// and Open can run again.
 					this.hidHandle = Native.INVALID_HANDLE_VALUE;
