@@ -11,7 +11,6 @@ namespace Symbol
 	public partial class UsbSnapiScanner : SnapiScanner
 	{
 		// Fields
-		[MarshalAs(UnmanagedType.U1)]
 		protected bool supportsUpload;
 		protected string hidPath;
 		protected IntPtr hidHandle;
@@ -65,7 +64,6 @@ namespace Symbol
 			this.Close();
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		public virtual bool op_Equality(string name)
 		{
 			return string.Compare(name, this.hidPath, true) == 0;
@@ -74,7 +72,6 @@ namespace Symbol
 		// Properties
 		public virtual bool IsOpen
 		{
-			[return: MarshalAs(UnmanagedType.U1)]
 			get
 			{
 				return this.hidHandle != Native.INVALID_HANDLE_VALUE;
@@ -254,7 +251,7 @@ namespace Symbol
 			list.Clear();
 		}
 
-		protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+		protected override void Dispose(bool disposing)
 		{
 			if (disposing)
 			{
