@@ -53,9 +53,6 @@ namespace Symbol
         
         public static bool UsePolledBulkReader = false;
 
-        // FILE_FLAG_OVERLAPPED
-        private const uint FILE_FLAG_OVERLAPPED = 0x40000000;
-
         // Protected data members
         protected EventWaitHandle bulkWriteEvent;
         protected NativeOverlapped bulkWriteOv;
@@ -169,13 +166,13 @@ namespace Symbol
             try
             {
                 // Open the image channel, use flag to enable overlapping
-                bulkHandle = Symbol.WinApi.Native.CreateFile(usbPath + "\\Image", AccessRights.ReadWrite, ShareMode.ReadWrite, IntPtr.Zero, Disposition.OpenExisting, FILE_FLAG_OVERLAPPED, IntPtr.Zero);
-                if (bulkHandle == Symbol.WinApi.Native.INVALID_HANDLE_VALUE) {
+                bulkHandle = Native.CreateFile(usbPath + "\\Image", AccessRights.ReadWrite, ShareMode.ReadWrite, IntPtr.Zero, Disposition.OpenExisting, Native.FILE_FLAG_OVERLAPPED, IntPtr.Zero);
+                if (bulkHandle == Native.INVALID_HANDLE_VALUE) {
                     throw new SnapiScannerIoException(
                         "CreateFile on " + usbPath + "\\Image" + " failed", (UInt32)Marshal.GetLastWin32Error());
                 }
-                videoHandle = Symbol.WinApi.Native.CreateFile(usbPath + "\\Video", AccessRights.ReadWrite, ShareMode.ReadWrite, IntPtr.Zero, Disposition.OpenExisting, FILE_FLAG_OVERLAPPED, IntPtr.Zero);
-                if (videoHandle == Symbol.WinApi.Native.INVALID_HANDLE_VALUE) {
+                videoHandle = Native.CreateFile(usbPath + "\\Video", AccessRights.ReadWrite, ShareMode.ReadWrite, IntPtr.Zero, Disposition.OpenExisting, Native.FILE_FLAG_OVERLAPPED, IntPtr.Zero);
+                if (videoHandle == Native.INVALID_HANDLE_VALUE) {
                     throw new SnapiScannerIoException(
                         "CreateFile on " + usbPath + "\\Video" + " failed", (UInt32)Marshal.GetLastWin32Error());
                 }

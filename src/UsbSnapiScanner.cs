@@ -101,12 +101,11 @@ namespace Symbol
 			{
 				// Zero report lengths mean FillBaseInformation could not read the device, so
 				// opening is refused rather than allocating a zero-length write buffer.
-				if (((this.OutputReportByteLength == 0) || (this.InputReportByteLength == 0)) ? false : true)
+				if ((this.OutputReportByteLength != 0) && (this.InputReportByteLength != 0))
 				{
-					IntPtr eventHandle;
-					// Flag 0x40000000 requests overlapped I/O, which the background read thread
-					// and the event-backed write OVERLAPPED rely on.
-					this.hidHandle = Native.CreateFile(this.hidPath, AccessRights.ReadWrite, ShareMode.ReadWrite, IntPtr.Zero, Disposition.OpenExisting, 0x40000000, (IntPtr)0);
+					// Overlapped I/O is requested, which the background read thread and the
+					// event-backed write OVERLAPPED rely on.
+					this.hidHandle = Native.CreateFile(this.hidPath, AccessRights.ReadWrite, ShareMode.ReadWrite, IntPtr.Zero, Disposition.OpenExisting, Native.FILE_FLAG_OVERLAPPED, IntPtr.Zero);
 					if (this.hidHandle == Native.INVALID_HANDLE_VALUE)
 					{
 						throw new SnapiScannerIoException("CreateFile on " + this.hidPath + " failed", (uint)(Marshal.GetLastWin32Error()));
@@ -128,8 +127,7 @@ namespace Symbol
 					{
 						this.writeEvent = new EventWaitHandle(false, EventResetMode.AutoReset);
 					}
-					eventHandle = this.writeEvent.Handle;
-					this.writeOv.EventHandle = eventHandle;
+					this.writeOv.EventHandle = this.writeEvent.Handle;
 					this.writeOv.OffsetHigh = 0;
 					this.writeOv.OffsetLow = 0;
 				}
@@ -177,7 +175,7 @@ namespace Symbol
 			string text = "";
 			// Opened with no access rights, so the serial can be read even while another handle
 			// holds the device for reading and writing.
-			IntPtr ptr = Native.CreateFile(hidPath, AccessRights.None, ShareMode.None, IntPtr.Zero, Disposition.OpenExisting, 0, (IntPtr)0);
+			IntPtr ptr = Native.CreateFile(hidPath, AccessRights.None, ShareMode.None, IntPtr.Zero, Disposition.OpenExisting, 0, IntPtr.Zero);
 			if (ptr != Native.INVALID_HANDLE_VALUE)
 			{
 				StringBuilder builder = new StringBuilder(0x80);

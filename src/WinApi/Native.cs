@@ -11,6 +11,7 @@ namespace Symbol.WinApi {
         static internal readonly IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
         internal const int ERROR_IO_INCOMPLETE = 996;
         internal const int ERROR_IO_PENDING = 997;
+        internal const uint FILE_FLAG_OVERLAPPED = 0x40000000;
 
         // kernel32
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
