@@ -786,16 +786,16 @@ namespace Symbol
             byte b;
             byte reportId;
             byte[] data;
-            uint usec;
+            int usec;
             reportId = packet[0];
             // Each case number is the report id minus 0x21, so case n handles id 0x21 + n; ids
             // below 0x21 fall to UnknownInReport.
             switch (reportId - 0x21) {
                 case 0:             // 0x21 Status reports (0x21).
-                    // Byte 1 holds the id of the output report being answered; 11 is
-                    // Report_Out_Parameter_Control, whose reply carries flags in byte 3.
+                    // Byte 1 holds the id of the output report being answered; the reply to
+                    // Report_Out_Parameter_Control carries flags in byte 3.
                     b = packet[1];
-                    if (b == 11) // Parameter report
+                    if (b == SnapiConst.Report_Out_Parameter_Control) // Parameter report
                         return new ParamStatusInReport(b, packet[2], packet[3]);
                     return new StatusInReport(b, packet[2]);
                 case 1:             // 0x22 Decode data.
@@ -846,16 +846,16 @@ namespace Symbol
                     // status in byte 6 and, on status 0, packet[5] data bytes from offset 13.
                     int frame = packet[3] + (packet[4] << 8);
                     if (frame == 0) {
-                        usec = (uint)Unpack32(packet, 9);
+                        usec = Unpack32(packet, 9);
                         int status = packet[6];
                         if (status == 0) {
                             if (!InPacket(packet, packetLen, 13, packet[5]))
                                 break;
                             tmp = new byte[packet[5]];
                             Array.Copy(packet, 13, tmp, 0, tmp.Length);	// Get the image, assume it's sent in a single pkt
-                            return new ImageDecodeInReport(packet[0], 0, Unpack16(packet,1), Unpack16(packet,7), (int)usec, tmp);
+                            return new ImageDecodeInReport(packet[0], 0, Unpack16(packet,1), Unpack16(packet,7), usec, tmp);
                         } else 
-                            return new ImageDecodeInReport(packet[0], status, (int)usec);
+                            return new ImageDecodeInReport(packet[0], status, usec);
                     } else {
                         // Later frames carry only packet[5] data bytes starting at offset 6.
                         if (!InPacket(packet, packetLen, 6, packet[5]))
@@ -884,7 +884,7 @@ namespace Symbol
         
         static private int Unpack32(byte[] ar, int offset) {
             // Little-endian. When the byte at offset+3 is 0x80 or above, the int result is
-            // negative; the caller casts it to uint, which keeps the bits.
+            // negative.
             return ar[offset] + (ar[offset+1] << 8) + (ar[offset+2] << 16) + (ar[offset+3] << 24);
         }
     }
