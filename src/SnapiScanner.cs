@@ -52,12 +52,12 @@ namespace Symbol
 			}
 		}
 
-		protected void raise_Report(Object value0, EventArgs value1)
+		protected void raise_Report(Object sender, EventArgs e)
 		{
 			EventHandler handler = this.Report;
 			if (handler != null)
 			{
-				handler(value0, value1);
+				handler(sender, e);
 			}
 		}
 

@@ -17,38 +17,38 @@ namespace Symbol
         // Raised with each captured image.
         public delegate void ImageHandler(Object sender, Image image);
         public event ImageHandler Image;
-        protected void raise_Image(Object value0, Image value1) { 
+        protected void raise_Image(Object sender, Image image) { 
            // Copying the delegate to a local means a subscriber removed between the null check and
            // the call cannot cause a null call.
            ImageHandler handler = Image;
            if (handler != null)
-              handler(value0, value1);
+              handler(sender, image);
         }
 
         // Raised with each video streaming image.
         public event ImageHandler Video;
-        protected void raise_Video(Object value0, Image value1) {
+        protected void raise_Video(Object sender, Image image) {
            ImageHandler handler = Video;
            if (handler != null)
-              handler(value0, value1);
+              handler(sender, image);
         }
         
         // Raised with all other received bulk content.
         public delegate void UnknownBulkHandler(Object sender, UnknownBulkInfo e);
         public event UnknownBulkHandler UnknownBulk;
-        protected void raise_UnknownBulk(Object value0, UnknownBulkInfo value1) {
+        protected void raise_UnknownBulk(Object sender, UnknownBulkInfo e) {
            UnknownBulkHandler handler = UnknownBulk;
            if (handler != null)
-              handler(value0, value1);
+              handler(sender, e);
         }
         
         // Use Upload Progress event to know progress of upload.
         public delegate void ProgressHandler(Object sender, ProgressInfo e);
         public event ProgressHandler UploadProgress;
-        protected void raise_UploadProgress(Object value0, ProgressInfo value1) {
+        protected void raise_UploadProgress(Object sender, ProgressInfo e) {
            ProgressHandler handler = UploadProgress;
            if (handler != null)
-              handler(value0, value1);
+              handler(sender, e);
         }
         
         public static bool UsePolledBulkReader = false;
