@@ -79,7 +79,7 @@ namespace Symbol
         public UsbSnapiImagingScanner(string usbDevicePath)
         {
             usbPath = usbDevicePath;
-            Boolean   mustCleanUp = false;
+            Boolean succeeded = false;
             try
             { 
                 InitCommon();
@@ -106,12 +106,12 @@ namespace Symbol
                 // Set only once initialization has succeeded; if anything above throws, the
                 // finally block disposes the base instance before the exception leaves the
                 // constructor.
-                mustCleanUp = true;
+                succeeded = true;
 
             }
             finally
             {
-                if (!mustCleanUp)
+                if (!succeeded)
                 {
                     base.Dispose(true);
                 }
@@ -130,17 +130,17 @@ namespace Symbol
             // Initialize USB instance.
             usbPath = usbDevicePath;
 
-            Boolean   mustCleanUp = false;
+            Boolean succeeded = false;
             try
             {
                 InitCommon();
                 // Reached only when InitCommon returns; otherwise the base instance is disposed in
                 // the finally block.
-                mustCleanUp = true;
+                succeeded = true;
             }
             finally
             {
-                if (!mustCleanUp)
+                if (!succeeded)
                 {
                     base.Dispose(true);
                 }
