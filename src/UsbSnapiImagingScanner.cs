@@ -214,11 +214,8 @@ namespace Symbol
             if (bulkThread != null) bulkThread.Join();      // Wait until thread exits
             if (videoThread != null) videoThread.Join();      // Wait until thread exits
 
-            // The field is copied to a local so the test and the abort work on the same thread
-            // object.
-            Thread tmpThr = uploadThread;
             // kill thread just in case it's still running
-            if (tmpThr != null && tmpThr.IsAlive)
+            if (uploadThread != null && uploadThread.IsAlive)
             {
                 uploadThread.Abort();
                 uploadThread.Join();      // Wait until thread exits
