@@ -607,10 +607,10 @@ namespace Symbol
 
         protected InReport(byte id, ReportStatusType status) {
             reportId = id;
-            // Reply layout: byte 0 is 1, byte 1 the id being acknowledged, byte 2 the status
-            // (SetResponse rewrites this later) and byte 3 zero.
+            // Reply layout: byte 0 is the status report id, byte 1 the id being acknowledged,
+            // byte 2 the status (SetResponse rewrites this later) and byte 3 zero.
             byte[] resp = new byte[4];
-            resp[0] = 1;
+            resp[0] = SnapiConst.Report_Out_Status;
             resp[1] = reportId;
             resp[2] = (byte)status;
             resp[3] = 0;
